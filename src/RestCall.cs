@@ -1,16 +1,16 @@
 using System;
 using System.Windows.Forms;
-using BSRestSharp;
-using BSNewtonsoft.Json;
+using RestSharp;
+using Newtonsoft.Json;
 using System.Collections.Generic;
-using BSNewtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Reflection;
-using BSNewtonsoft.Json.Serialization;
+using Newtonsoft.Json.Serialization;
 using System.IO.Compression;
 using System.Diagnostics;
 
@@ -793,7 +793,7 @@ namespace RestService.Data
                 // original is parsed but not used.
                 JToken original = JToken.Parse(JsonConvert.SerializeObject(Ins));
                 var jsonResolver = new DefaultContractResolver { NamingStrategy = new SnakeCaseNamingStrategy() };
-                var json = JsonConvert.SerializeObject(Ins, new JsonSerializerSettings { ContractResolver = jsonResolver, Formatting = BSNewtonsoft.Json.Formatting.Indented });
+                var json = JsonConvert.SerializeObject(Ins, new JsonSerializerSettings { ContractResolver = jsonResolver, Formatting = Newtonsoft.Json.Formatting.Indented });
                 // The explicit cast wraps the string in a JValue, and ToString returns the same
                 // JSON text.
                 var payload = ((JToken)json).ToString();
@@ -896,7 +896,7 @@ namespace RestService.Data
                 var client = new RestClient { BaseUrl = new Uri(_BaseUrl + "api/v2") };
                 JToken original = JToken.Parse(JsonConvert.SerializeObject(Ins));
                 var jsonResolver = new DefaultContractResolver { NamingStrategy = new SnakeCaseNamingStrategy() };
-                var json = JsonConvert.SerializeObject(Ins, new JsonSerializerSettings { ContractResolver = jsonResolver, Formatting = BSNewtonsoft.Json.Formatting.Indented });
+                var json = JsonConvert.SerializeObject(Ins, new JsonSerializerSettings { ContractResolver = jsonResolver, Formatting = Newtonsoft.Json.Formatting.Indented });
                 var payload = ((JToken)json).ToString();
                 var request = new RestRequest("projects/" + ProjectID + "/model/revit", Method.POST);
                 request.AddHeader("Accept", "application/json");

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace RestService.Data
+{
+    public class ComponentsHierarchical_v2
+    {
+        public List<ComponentsHierarchical> Components { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace RestService.Data
+{
+    public class Components_v2
+    {
+        public List<Component> Components { get; set; }
+    }
+}

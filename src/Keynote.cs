@@ -1,0 +1,7 @@
+namespace RestService.Data
+{
+    public class Keynote
+    {
+        public string Content { get; set; }
+    }
+}

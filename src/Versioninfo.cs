@@ -1,0 +1,7 @@
+namespace RestService.Data
+{
+    public class Versioninfo
+    {
+        public string Version { get; set; }
+    }
+}
