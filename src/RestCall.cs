@@ -109,10 +109,9 @@ namespace RestService.Data
                         // as a .NET string and wrapped in a Keynote so that the generic
                         // deserialize below can return it as T.
                         char[] cstring = new char[(data2.Length / sizeof(char))];
-                        // The copy length is RawBytes.Length, but cstring holds only Length / 2
-                        // chars (2 * (Length / 2) bytes), so the body is read as UTF-16 code
-                        // units; an odd byte count overruns the destination and BlockCopy throws.
-                        Buffer.BlockCopy(data2, 0, cstring, 0, response.RawBytes.Length);
+                        // The body is read as UTF-16 code units; only the bytes that cstring
+                        // holds are copied, so an odd last byte is left out.
+                        Buffer.BlockCopy(data2, 0, cstring, 0, cstring.Length * sizeof(char));
                         string asd = new string(cstring);
 
                         // Round-tripping through JSON lets this branch return any T; only a T with
@@ -122,16 +121,15 @@ namespace RestService.Data
                         return JsonConvert.DeserializeObject<T>(json);
                     }
                     // Order matters: a "Not Found" body whose message is the project-access text
-                    // returns early here; every other "Not Found" falls through to the generic
-                    // "Not Found" throw further down.
+                    // returns early here, any other message is thrown as it is, and a body without
+                    // one falls through to the generic "Not Found" throw further down.
                     if (response.StatusDescription == "Not Found")
                     {
                         JObject jsonmessage = JObject.Parse(response.Content);
                         string errormessage = "Not Found";
-                        // SelectToken("message") returns null when the key is missing, so ToString
-                        // throws a NullReferenceException here; that is not an
-                        // ApplicationException and escapes this method's catch.
-                        if (!(jsonmessage is null) && (jsonmessage.SelectToken("message").ToString())?.Length > 0)
+                        // SelectToken("message") returns null when the key is missing, and such a
+                        // body goes on to the generic "Not Found" handling.
+                        if (!(jsonmessage is null) && (jsonmessage.SelectToken("message")?.ToString())?.Length > 0)
                         {
                             if (jsonmessage.SelectToken("message").ToString() == "You do not have access to this project (line 992)")
                             {
@@ -145,7 +143,7 @@ namespace RestService.Data
                             else
                             {
                                 errormessage = jsonmessage?.SelectToken("message").ToString();
-                                new System.ApplicationException(errormessage, response.ErrorException);
+                                throw new System.ApplicationException(errormessage, response.ErrorException);
                             }
                         }
                     }
@@ -237,13 +235,13 @@ namespace RestService.Data
                 }
                 if (response.Content?.Length > 0)
                 {
-                    // A "Not Found" with any other message still falls through to deserializing
-                    // the error body as T.
+                    // A "Not Found" with any other message is thrown as it is; one without a
+                    // message still falls through to deserializing the error body as T.
                     if (response.StatusDescription == "Not Found")
                     {
                         JObject jsonmessage = JObject.Parse(response.Content);
                         string errormessage = "Not Found";
-                        if (!(jsonmessage is null) && (jsonmessage.SelectToken("message").ToString())?.Length > 0)
+                        if (!(jsonmessage is null) && (jsonmessage.SelectToken("message")?.ToString())?.Length > 0)
                         {
                             if (jsonmessage.SelectToken("message").ToString() == "You do not have access to this project (line 992)")
                             {
@@ -254,7 +252,7 @@ namespace RestService.Data
                             else
                             {
                                 errormessage = jsonmessage?.SelectToken("message").ToString();
-                                new System.ApplicationException(errormessage, response.ErrorException);
+                                throw new System.ApplicationException(errormessage, response.ErrorException);
                             }
                         }
                     }
@@ -484,9 +482,7 @@ namespace RestService.Data
             {
                 System.Reflection.Assembly ExecutingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
                 UriBuilder uri = new UriBuilder(ExecutingAssembly.CodeBase);
-                // This already yields a directory, and the next line takes its parent, so in this
-                // fallback the log folder sits one level higher than usual.
-                dllpath = System.IO.Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
+                dllpath = Uri.UnescapeDataString(uri.Path);
             }
             string folderpath = System.IO.Path.GetDirectoryName(dllpath) + "\\Resources\\";
             string datafilename = user + ".log";
@@ -925,9 +921,9 @@ namespace RestService.Data
                 request.AddParameter("application/x-gzip", gzippedData, ParameterType.RequestBody);
                 #endregion
 
-                // On a POST with a request body this value may end up in the query string rather
-                // than the body, depending on RestSharp's handling.
-                request.AddParameter("updated_after", updated_after ?? "");
+                // On a POST with a request body RestSharp drops a form parameter, so this value
+                // goes in the query string.
+                request.AddParameter("updated_after", updated_after ?? "", ParameterType.QueryString);
                 request.RequestFormat = DataFormat.Json;
                 stopwatch.Start();
                 IRestResponse response = client.Execute(request);
