@@ -39,7 +39,7 @@ namespace RestService.Data
             Stopwatch stopwatch = new Stopwatch();
             try 
             {
-                // Each version lookup loads a DLL from disk; a missing file throws an IO exception
+                // Each version lookup reads a DLL from disk; a missing file throws an IO exception
                 // that is not an ApplicationException and so escapes this method.
                 string version = FindDllVersion();
                 string ribbonversion = FindribbonDllVersion();
@@ -102,7 +102,7 @@ namespace RestService.Data
                         }
                     }
 
-                    if ((response.ResponseUri.AbsolutePath).Contains("/keynote"))
+                    if ((response.ResponseUri.AbsolutePath).Contains("/keynote") && response.IsSuccessful)
                     {
                         byte[] data2 = response.RawBytes;
                         // The keynote body is not parsed as JSON; its raw bytes are reinterpreted
@@ -122,10 +122,11 @@ namespace RestService.Data
                     }
                     // Order matters: a "Not Found" body whose message is the project-access text
                     // returns early here, any other message is thrown as it is, and a body without
-                    // one falls through to the generic "Not Found" throw further down.
+                    // one, or that is no JSON object (such as an HTML page), falls through to the
+                    // generic "Not Found" throw further down.
                     if (response.StatusDescription == "Not Found")
                     {
-                        JObject jsonmessage = JObject.Parse(response.Content);
+                        JObject jsonmessage = response.Content.TrimStart().StartsWith("{") ? JObject.Parse(response.Content) : null;
                         string errormessage = "Not Found";
                         // SelectToken("message") returns null when the key is missing, and such a
                         // body goes on to the generic "Not Found" handling.
@@ -174,8 +175,12 @@ namespace RestService.Data
                         throw new System.ApplicationException("The service is temporarily unavilable. Please try again in a little while.", response.ErrorException);
                     }
 
-                    // Any status not matched above (for example 400 or 403) still reaches this
-                    // line, and its body is deserialized as if it were data.
+                    // Any other failed status (for example 400 or 403) is thrown with its
+                    // description, so that only a successful body is deserialized as data.
+                    if (!response.IsSuccessful)
+                    {
+                        throw new System.ApplicationException("Could not get data: " + response.StatusDescription, response.ErrorException);
+                    }
                     return JsonConvert.DeserializeObject<T>(response?.Content);
                 }
                 else
@@ -236,10 +241,10 @@ namespace RestService.Data
                 if (response.Content?.Length > 0)
                 {
                     // A "Not Found" with any other message is thrown as it is; one without a
-                    // message still falls through to deserializing the error body as T.
+                    // message, like any other failed status, is thrown with its description.
                     if (response.StatusDescription == "Not Found")
                     {
-                        JObject jsonmessage = JObject.Parse(response.Content);
+                        JObject jsonmessage = response.Content.TrimStart().StartsWith("{") ? JObject.Parse(response.Content) : null;
                         string errormessage = "Not Found";
                         if (!(jsonmessage is null) && (jsonmessage.SelectToken("message")?.ToString())?.Length > 0)
                         {
@@ -255,6 +260,10 @@ namespace RestService.Data
                                 throw new System.ApplicationException(errormessage, response.ErrorException);
                             }
                         }
+                    }
+                    if (!response.IsSuccessful)
+                    {
+                        throw new System.ApplicationException("Could not get data: " + response.StatusDescription, response.ErrorException);
                     }
 
                     return JsonConvert.DeserializeObject<T>(response.Content);
@@ -526,9 +535,8 @@ namespace RestService.Data
                 string ribboncommandsversion = FindribboncommandsDllVersion();
                 // Base URL must end with a slash, since "api/v1" is appended directly.
                 var client = new RestClient { BaseUrl = new Uri(_BaseUrl + "api/v1") };
-                // The title is concatenated into the query unescaped; '&' or '#' in a title will
-                // split or cut the query.
-                var request = new RestRequest("document?title=" + Doc.Title, Method.POST);
+                // The title is escaped for the query, so that '&' or '#' in a title stays in it.
+                var request = new RestRequest("document?title=" + Uri.EscapeDataString(Doc.Title ?? ""), Method.POST);
                 request.AddParameter("template_type", Doc.Template_type ?? "");
                 request.AddParameter("project_id", Doc.Project_id ?? "");
                 request.AddParameter("header", Doc.Header ?? "");
@@ -570,7 +578,7 @@ namespace RestService.Data
         }
         /// <summary>
         /// Same flow as PostDocument, for a paragraph under DocID; the same rules apply for closing
-        /// the active form and for the unescaped title.
+        /// the active form and for the escaped title.
         /// </summary>
         public void PostParagraph(Paragraph Par, string DocID)
         {
@@ -580,7 +588,7 @@ namespace RestService.Data
                 string ribbonversion = FindribbonDllVersion();
                 string ribboncommandsversion = FindribboncommandsDllVersion();
                 var client = new RestClient { BaseUrl = new Uri(_BaseUrl + "api/v1") };
-                var request = new RestRequest("paragraph/" + DocID + "?title=" + Par.Title, Method.POST);
+                var request = new RestRequest("paragraph/" + DocID + "?title=" + Uri.EscapeDataString(Par.Title ?? ""), Method.POST);
                 request.AddParameter("body", Par.Body ?? "");
                 request.RequestFormat = DataFormat.Json;
                 request.AddParameter("api-key", _secretKey, ParameterType.HttpHeader);
@@ -737,15 +745,14 @@ namespace RestService.Data
             return string.Format("{0}_{1}", assemblyName.Version.ToString(), assembly.GetType("DraveRio.RevitTools.Application")?.GetField("m_RevitVersion")?.GetValue(null).ToString());
         }
         /// <summary>
-        /// Reads this assembly's own file version by re-loading its bytes.
+        /// Reads this assembly's own file version from its file, without loading it again.
         /// </summary>
         private static string FindribbonDllVersion()
         {
             System.Reflection.Assembly ExecutingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
             UriBuilder uri = new UriBuilder(ExecutingAssembly.CodeBase);
             string path = Uri.UnescapeDataString(uri.Path);
-            Assembly assembly = Assembly.Load(File.ReadAllBytes(path));
-            AssemblyName assemblyName = assembly.GetName();
+            AssemblyName assemblyName = AssemblyName.GetAssemblyName(path);
             return assemblyName.Version.ToString();
         }
         private static string FindribboncommandsDllVersion()
@@ -756,8 +763,7 @@ namespace RestService.Data
             UriBuilder uri2 = new UriBuilder(String.Format(@"{0}\{1}", path, "DraveRioRevitToolsRibbonCommands.dll"));
             var dllspath = Uri.UnescapeDataString(uri2.Path);
 
-            Assembly assembly = Assembly.Load(File.ReadAllBytes(dllspath));
-            AssemblyName assemblyName = assembly.GetName();
+            AssemblyName assemblyName = AssemblyName.GetAssemblyName(dllspath);
             return assemblyName.Version.ToString();
         }
         /// <summary>
@@ -871,8 +877,11 @@ namespace RestService.Data
                 string errormessage = e.Message;
                 SaveToLog(errormessage);
                 // The owner form is TopMost so that the dialog shows above the host window during
-                // long syncs.
-                MessageBox.Show(new Form { TopMost = true }, "Error: " + e.Message + "\nCheck the log for more information", "QUAVOVEX Nordic - Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                // long syncs; it is disposed once the dialog is closed.
+                using (var owner = new Form { TopMost = true })
+                {
+                    MessageBox.Show(owner, "Error: " + e.Message + "\nCheck the log for more information", "QUAVOVEX Nordic - Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
             return finaljson;
         }

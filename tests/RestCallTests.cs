@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -284,6 +285,7 @@ namespace RestService.Tests
         {
             Assert.Null(Run(() => _rest.GetProjects("3")));
             Assert.Null(Run(() => _rest.GetDocuments("3")));
+            Assert.Null(Run(() => _rest.GetKeynote("3")));
             Assert.Empty(_dialogs);
             Assert.Equal("You do not have access to this project", Log);
         }
@@ -296,6 +298,53 @@ namespace RestService.Tests
             Assert.Null(Run(() => _rest.GetVersioninfo("unknown-app")));
             Assert.Equal("Unknown app", Log);
             Assert.Equal(2, _dialogs.Count);
+        }
+
+        [Fact]
+        public void AnErrorPageInsteadOfJson_IsShownAndLogged()
+        {
+            using (var proxy = ErrorPage(HttpStatusCode.Forbidden))
+            {
+                var rest = new RestCall("key-one", proxy.Prefixes.Single());
+                Assert.Null(Run(() => rest.GetProjects()));
+                Assert.Equal("Could not get data: Forbidden", Log);
+                Assert.Null(Run(() => rest.GetVersioninfo("revit-addin")));
+                Assert.Equal("Could not get data: Forbidden", Log);
+            }
+            using (var proxy = ErrorPage(HttpStatusCode.NotFound))
+            {
+                Assert.Null(Run(() => new RestCall("key-one", proxy.Prefixes.Single()).GetProjects()));
+                Assert.Equal("There was an getting in the data from app. Check your settings.", Log);
+            }
+            Assert.Equal(3, _dialogs.Count);
+        }
+
+        /// <summary>
+        /// Answers every request with the status and an HTML page, as a proxy in front of the
+        /// service may.
+        /// </summary>
+        private static HttpListener ErrorPage(HttpStatusCode status)
+        {
+            var listener = new HttpListener { Prefixes = { FreeAddress() } };
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = listener.GetContext();
+                        byte[] page = Encoding.UTF8.GetBytes("<html><body>" + status + "</body></html>");
+                        context.Response.StatusCode = (int)status;
+                        context.Response.OutputStream.Write(page, 0, page.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
         }
 
         [Fact]
