@@ -97,8 +97,7 @@ namespace RestService.Data
                             SaveToLog(errormessage);
                             MessageBox.Show("Check the log for more information", "QUAVOVEX Nordic - Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-                            T dataset4 = default(T);
-                            return dataset4;
+                            return default(T);
                         }
                     }
 
@@ -198,8 +197,7 @@ namespace RestService.Data
                         throw new System.ApplicationException("There was an error in the sent data", response.ErrorException);
                     }
 
-                    T dataset = default(T);
-                    return dataset;
+                    return default(T);
                 }
 
             }
@@ -209,8 +207,7 @@ namespace RestService.Data
                 SaveToLog(errormessage);
                 MessageBox.Show("Error: " + e.Message + "\nCheck the log for more information", "QUAVOVEX Nordic - Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-                T dataset = default(T);
-                return dataset;
+                return default(T);
             }
         }
         /// <summary>
@@ -270,8 +267,7 @@ namespace RestService.Data
                 }
                 else
                 {
-                    T dataset = default(T);
-                    return dataset;
+                    return default(T);
                 }
             }
             catch (System.ApplicationException e)
@@ -280,8 +276,7 @@ namespace RestService.Data
                 SaveToLog(errormessage);
                 MessageBox.Show("Error: " + e.Message + "\nCheck the log for more information", "QUAVOVEX Nordic - Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
-                T dataset = default(T);
-                return dataset;
+                return default(T);
             }
         }
 
