@@ -153,13 +153,9 @@ namespace RestService.Data
                     }
                     // StatusCode 0 means no HTTP response arrived, which RestSharp reports for
                     // connection-level failures.
-                    if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                    if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                     {
                         throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
-                    }
-                    if (response.StatusDescription == "Internal Server Error")
-                    {
-                        throw new System.ApplicationException("There was an error in the sent data", response.ErrorException);
                     }
                     if (response.StatusDescription == "Internal Server Error")
                     {
@@ -188,7 +184,7 @@ namespace RestService.Data
                     {
                         throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                     }
-                    if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                    if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                     {
                         throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                     }
@@ -451,7 +447,7 @@ namespace RestService.Data
                     SaveToLog("Login failure. Please check API-key (see settings).");
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     SaveToLog("Could not get data. Check internet connection");
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
@@ -550,7 +546,7 @@ namespace RestService.Data
                 {
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                 }
@@ -596,7 +592,7 @@ namespace RestService.Data
                 {
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                 }
@@ -658,7 +654,7 @@ namespace RestService.Data
                 {
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                 }
@@ -708,7 +704,7 @@ namespace RestService.Data
                 {
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                 }
@@ -850,7 +846,7 @@ namespace RestService.Data
                 {
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                 }
@@ -945,7 +941,7 @@ namespace RestService.Data
                 {
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                 }
@@ -994,7 +990,7 @@ namespace RestService.Data
                 {
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                 }
@@ -1040,7 +1036,7 @@ namespace RestService.Data
                 {
                     throw new System.ApplicationException("Login failure. Please check API-key (see settings).", response.ErrorException);
                 }
-                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0 || response.StatusCode == 0)
+                if (response.ErrorMessage == "The remote name could not be resolved: '" + client.BaseUrl.Host + "'" || response.StatusCode == 0)
                 {
                     throw new System.ApplicationException("Could not get data. Check internet connection", response.ErrorException);
                 }
