@@ -623,10 +623,6 @@ namespace RestService.Data
                 string ribbonversion = FindribbonDllVersion();
                 string ribboncommandsversion = FindribboncommandsDllVersion();
                 var client = new RestClient { BaseUrl = new Uri(_BaseUrl + "api/v2") };
-                // The resolver is built but not used; the fields below are sent as form
-                // parameters.
-                var jsonResolver = new DefaultContractResolver();
-                jsonResolver.NamingStrategy = new SnakeCaseNamingStrategy();
                 var request = new RestRequest("projects/" + ProjectID + "/schedule", Method.POST);
                 request.AddHeader("Accept", "application/json");
                 request.AddParameter("api-key", _secretKey, ParameterType.HttpHeader);
@@ -783,13 +779,8 @@ namespace RestService.Data
                 string ribbonversion = FindribbonDllVersion();
                 string ribboncommandsversion = FindribboncommandsDllVersion();
                 var client = new RestClient { BaseUrl = new Uri(_BaseUrl + "api/v2") };
-                // original is parsed but not used.
-                JToken original = JToken.Parse(JsonConvert.SerializeObject(Ins));
                 var jsonResolver = new DefaultContractResolver { NamingStrategy = new SnakeCaseNamingStrategy() };
                 var json = JsonConvert.SerializeObject(Ins, new JsonSerializerSettings { ContractResolver = jsonResolver, Formatting = Newtonsoft.Json.Formatting.Indented });
-                // The explicit cast wraps the string in a JValue, and ToString returns the same
-                // JSON text.
-                var payload = ((JToken)json).ToString();
                 var request = new RestRequest("projects/" + ProjectID + "/model/revit", Method.POST);
                 request.AddHeader("Accept", "application/json");
                 request.AddHeader("Content-Type", "application/json");
@@ -819,7 +810,7 @@ namespace RestService.Data
                 {
                     using (var compressionStreamWriter = new StreamWriter(compressionStream))
                     {
-                        compressionStreamWriter.Write(payload);
+                        compressionStreamWriter.Write(json);
 
                     }
 
@@ -890,10 +881,8 @@ namespace RestService.Data
                 string ribbonversion = FindribbonDllVersion();
                 string ribboncommandsversion = FindribboncommandsDllVersion();
                 var client = new RestClient { BaseUrl = new Uri(_BaseUrl + "api/v2") };
-                JToken original = JToken.Parse(JsonConvert.SerializeObject(Ins));
                 var jsonResolver = new DefaultContractResolver { NamingStrategy = new SnakeCaseNamingStrategy() };
                 var json = JsonConvert.SerializeObject(Ins, new JsonSerializerSettings { ContractResolver = jsonResolver, Formatting = Newtonsoft.Json.Formatting.Indented });
-                var payload = ((JToken)json).ToString();
                 var request = new RestRequest("projects/" + ProjectID + "/model/revit", Method.POST);
                 request.AddHeader("Accept", "application/json");
                 request.AddHeader("Content-Type", "application/json");
@@ -912,7 +901,7 @@ namespace RestService.Data
                 {
                     using (var compressionStreamWriter = new StreamWriter(compressionStream))
                     {
-                        compressionStreamWriter.Write(payload);
+                        compressionStreamWriter.Write(json);
 
                     }
 
