@@ -103,19 +103,19 @@ namespace RestService.Data
 
                     if ((response.ResponseUri.AbsolutePath).Contains("/keynote") && response.IsSuccessful)
                     {
-                        byte[] data2 = response.RawBytes;
+                        byte[] keynoteBytes = response.RawBytes;
                         // The keynote body is not parsed as JSON; its raw bytes are reinterpreted
                         // as a .NET string and wrapped in a Keynote so that the generic
                         // deserialize below can return it as T.
-                        char[] cstring = new char[(data2.Length / sizeof(char))];
-                        // The body is read as UTF-16 code units; only the bytes that cstring
+                        char[] keynoteChars = new char[(keynoteBytes.Length / sizeof(char))];
+                        // The body is read as UTF-16 code units; only the bytes that keynoteChars
                         // holds are copied, so an odd last byte is left out.
-                        Buffer.BlockCopy(data2, 0, cstring, 0, cstring.Length * sizeof(char));
-                        string asd = new string(cstring);
+                        Buffer.BlockCopy(keynoteBytes, 0, keynoteChars, 0, keynoteChars.Length * sizeof(char));
+                        string keynoteText = new string(keynoteChars);
 
                         // Round-tripping through JSON lets this branch return any T; only a T with
                         // a Content property, such as Keynote, receives the text.
-                        var json = JsonConvert.SerializeObject(new Keynote { Content = asd });
+                        var json = JsonConvert.SerializeObject(new Keynote { Content = keynoteText });
 
                         return JsonConvert.DeserializeObject<T>(json);
                     }
@@ -495,14 +495,14 @@ namespace RestService.Data
                     Directory.CreateDirectory(folderpath);
                 }
 
-                using (StreamWriter newTask = System.IO.File.CreateText(folderpath + datafilename))
+                using (StreamWriter logWriter = System.IO.File.CreateText(folderpath + datafilename))
                 {
                     // WriteLineAsync is not awaited; the flush on dispose at the end of the using
                     // block is what gets the text to disk.
-                    newTask.WriteLineAsync(text);
+                    logWriter.WriteLineAsync(text);
 
-                    newTask.Dispose();
-                    newTask.Close();
+                    logWriter.Dispose();
+                    logWriter.Close();
                 }
 
             }
